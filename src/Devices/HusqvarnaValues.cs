@@ -22,6 +22,92 @@ namespace SOLNOTEC.Devices
   /// </summary>
   public static class HusqvarnaValues
   {
+    // MARK: - Payload keys
+
+    // Sections of a mower's attributes and their fields, as the mower cloud's API names them.
+    public const string cSystem = "system";
+    public const string cName = "name";
+    public const string cBoardType = "model";
+    public const string cSerialNumber = "serialNumber";
+    public const string cBattery = "battery";
+    public const string cPercentage = "batteryPercent";
+    public const string cRemainingChargingTime = "remainingChargingTime";
+    public const string cMower = "mower";
+    public const string cActivity = "activity";
+    public const string cState = "state";
+    public const string cErrorCode = "errorCode";
+    public const string cErrorConfirmable = "isErrorConfirmable";
+    public const string cHeadlightMode = "mode";
+    public const string cNoOfAvailableCalendarOptions = "workAreaId";
+    public const string cConnected = "metadata";
+    public const string cOnline = "connected";
+    public const string cMetadata = "planner";
+    public const string cMowerStatus = "restrictedReason";
+    public const string cSchedule = "nextStartTimestamp";
+    public const string cScheduleOverride = "override";
+    public const string cMode = "action";
+    public const string cCapabilities = "capabilities";
+    public const string cConfirmError = "canConfirmError";
+    public const string cCommands = "settings";
+    public const string cHeadlights = "headlight";
+    public const string cRuntimeStatistics = "statistics";
+    public const string cCuttingTimeStat = "totalCuttingTime";
+    public const string cChargingTime = "totalChargingTime";
+    public const string cStartingPoints = "workAreas";
+    public const string cHeight = "height";
+    public const string cPosition = "position";
+    public const string cPositions = "positions";
+
+    // State and activity tokens, upper case as the API sends them.
+    public const string cOff = "OFF";
+    public const string cPaused = "PAUSED";
+    public const string cInOperation = "IN_OPERATION";
+    public const string cStopped = "STOPPED";
+    public const string cRestricted = "RESTRICTED";
+    public const string cError = "ERROR";
+    public const string cFatalError = "FATAL_ERROR";
+    public const string cWarning = "WARNING";
+    public const string cMowing = "MOWING";
+    public const string cGoingHome = "GOING_HOME";
+    public const string cLeaving = "LEAVING";
+    public const string cCharging = "CHARGING";
+    public const string cParkedInStation = "PARKED_IN_CS";
+    public const string cUnknown = "UNKNOWN";
+    public const string cNotApplicable = "NOT_APPLICABLE";
+    public const string cNone = "NONE";
+    public const string cNoOverride = "NOT_ACTIVE";
+
+    // Action types posted to mowers/{id}/actions; cDuration is the mow-now minutes.
+    public const string cStart = "ResumeSchedule";
+    public const string cStop = "ParkUntilFurtherNotice";
+    public const string cPause = "Pause";
+    public const string cMowNow = "Start";
+    public const string cDuration = "duration";
+    public const string cParkAndContinue = "ParkUntilNextSchedule";
+
+    // Display words.
+    public const string cManufacturer = "Husqvarna";
+    public const string cType = "Lawn Mower";
+    public const string cDeviceOffline = "Device Offline";
+    public const string cGatewayOffline = "Gateway Offline";
+    public const string cErrorPrefix = "Error: ";
+    public const string cPausedMessage = "Paused";
+    public const string cOffMessage = "Off";
+    public const string cInOperationMessage = "In Operation";
+    public const string cInOperationPrefix = "In Operation: ";
+    public const string cRestrictedPrefix = "Restricted: ";
+    public const string cCuttingHeightName = "Cutting Height";
+    public const string cHeadlightsName = "Headlights";
+    public const string cMowNowName = "Mow Now";
+    public const string cParkNextName = "Park Until Next Schedule";
+    public const string cConfirmName = "Confirm Error";
+    public const string cMainOption = "Main Area";
+
+    /// <summary>
+    /// The id the gateway itself goes by. A mower list entry with this id is never a mower.
+    /// </summary>
+    public const string cHusqvarnaId = "husqvarna-gateway";
+
     // MARK: - Friendly words
 
     public static readonly Dictionary<int, string> errors =
@@ -278,9 +364,9 @@ namespace SOLNOTEC.Devices
         return string.Empty;
 
       int index =
-        Array.IndexOf(
+        Array.FindIndex(
           headlightModes,
-          value.ToUpperInvariant());
+          mode => mode.Equals(value, StringComparison.OrdinalIgnoreCase));
 
       if(index >= 0)
         return headlightWords[index];

@@ -21,13 +21,6 @@ public class DriverTests
     public void drawButton(string coverType, string item, int id, string label, bool lit) => buttons[id] = (label, lit);
   }
 
-  static bool WaitFor(Func<bool> condition)
-  {
-    for (int i = 0; i < 100 && !condition(); i++)
-      Thread.Sleep(100);
-    return condition();
-  }
-
   [Fact]
   public void DebugFileFlagTurnsDebugOnAndOff()
   {
@@ -46,13 +39,13 @@ public class DriverTests
         debug.Start();
         Assert.False(debug.isOn);
         File.WriteAllText(flag, string.Empty);
-        Assert.True(WaitFor(() => debug.isOn));
+        Assert.True(CloudStub.WaitFor(() => debug.isOn));
         string version = typeof(DriverTests).Assembly.GetName().Version.ToString();
         Assert.Contains("Mowers " + version + " Driver Debug On", output.ToString());
         debug.Log("traced");
         Assert.Contains("Mowers traced", output.ToString());
         File.Delete(flag);
-        Assert.True(WaitFor(() => !debug.isOn));
+        Assert.True(CloudStub.WaitFor(() => !debug.isOn));
         Assert.Contains("Mowers " + version + " Driver Debug Off", output.ToString());
         Assert.Equal(new[] { true, false }, changes);
       }

@@ -17,7 +17,7 @@ public class MowerTests
       'metadata': { 'connected': " + (connected ? "true" : "false") + @" },
       'planner': { 'nextStartTimestamp': 60000, 'override': { 'action': 'NOT_ACTIVE' }, 'restrictedReason': '" + reason + @"' },
       'settings': { 'cuttingHeight': 5, 'headlight': { 'mode': 'Flashing' } },
-      'statistics': { 'totalCuttingTime': 7200, 'totalChargingTime': 3600 },
+      'statistics': { 'totalCuttingTime': 9000, 'totalChargingTime': 5400 },
       'workAreas': [ { 'workAreaId': 0, 'name': 'Main Area' }, { 'workAreaId': 1, 'name': ' Back ' } ],
       'positions': [ { 'latitude': 1, 'longitude': 2 } ]
     }");
@@ -59,7 +59,7 @@ public class MowerTests
 
     Assert.Equal(new[] {
       "Battery 80%", "Charging 2 min", "Headlights Main Area", "Next start Back", "Schedule updated 00:01 1 Jan",
-      "Restricted: Week Schedule", "Cutting height 5", "Mower mow baseline 2.0 hr", "Mower charge baseline 1.0 hr" }, mower.details);
+      "Restricted: Week Schedule", "Cutting height 5", "Mower mow baseline 2.5 hr", "Mower charge baseline 1.5 hr" }, mower.details);
   }
 
   [Fact]

@@ -340,9 +340,9 @@ namespace SOLNOTEC.Devices {
             long? cutting = HusqvarnaValues.num(commands == null ? null : commands[cCuttingHeight]); if (cutting != null) rows.Add(string.Format("Cutting height {0}", cutting.Value));
             JObject mower_stats = source[HusqvarnaValues.cRuntimeStatistics] as JObject;
             long? mower_cut = HusqvarnaValues.num(mower_stats == null ? null : mower_stats[HusqvarnaValues.cCuttingTimeStat]);
-            if (mower_cut != null) rows.Add(string.Format("Mower mow baseline {0:F1} hr", mower_cut.Value / 3600));
+            if (mower_cut != null) rows.Add(string.Format("Mower mow baseline {0:F1} hr", mower_cut.Value / 3600.0));
             long? mower_charge = HusqvarnaValues.num(mower_stats == null ? null : mower_stats[HusqvarnaValues.cChargingTime]);
-            if (mower_charge != null) rows.Add(string.Format("Mower charge baseline {0:F1} hr", mower_charge.Value / 3600));
+            if (mower_charge != null) rows.Add(string.Format("Mower charge baseline {0:F1} hr", mower_charge.Value / 3600.0));
             details = rows;
         }
 

@@ -34,6 +34,7 @@ public class ValuesTests
     Assert.Equal("450X", HusqvarnaValues.model("AUTOMOWER® 450X"));
     Assert.Equal("Model A 12", HusqvarnaValues.model("Model-A / 12"));
     Assert.Equal(string.Empty, HusqvarnaValues.model(null));
+    Assert.Equal(string.Empty, HusqvarnaValues.model("Automower"));
   }
 
   [Fact]

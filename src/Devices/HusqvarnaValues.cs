@@ -405,14 +405,14 @@ namespace SOLNOTEC.Devices
       .Replace('™', ' ')
       .Trim();
       
-      // The prefix test ignores case. Substring(10) drops the nine prefix letters plus the one
-      // character after them, and the second Trim removes any further spaces. For example, the
-      // prefix followed by a registered mark, a space and 450X becomes the prefix, two spaces and
-      // 450X, and then 450X.
+      // The prefix test ignores case. Substring drops the nine prefix letters plus the one
+      // character after them, or all there is when the text is the bare prefix, and the second
+      // Trim removes any further spaces. For example, the prefix followed by a registered mark, a
+      // space and 450X becomes the prefix, two spaces and 450X, and then 450X.
       if(test.StartsWith("AUTOMOWER", StringComparison.OrdinalIgnoreCase))
         test =
         test
-        .Substring(10)
+        .Substring(Math.Min(10, test.Length))
         .Trim();
       
       // Every character outside ASCII letters and digits becomes an underscore, accented letters

@@ -103,13 +103,13 @@ namespace SOLNOTEC.Devices {
                 foreach (JProperty property in attributes.Properties()) {
                     if (property.Name == cCuttingHeight) {
                         // A cutting-height event may carry an object holding the height or a bare
-                        // value. Either way it is flattened into the commands section, where
+                        // value. Either way it is flattened into the settings section, where
                         // deriveSettings and deriveDetails read it as a number.
-                        commandSection()[cCuttingHeight] = (property.Value as JObject)?[HusqvarnaValues.cHeight] ?? property.Value;
-                    } else if (property.Name == cHeadlights || property.Name == HusqvarnaValues.cHeadlights) {
+                        settingsSection()[cCuttingHeight] = (property.Value as JObject)?[HusqvarnaValues.cHeight] ?? property.Value;
+                    } else if (property.Name == cHeadlights || property.Name == HusqvarnaValues.cHeadlight) {
                         // Both headlight property names are stored under one key as an object
                         // holding only the headlight mode, which is the shape deriveModes reads.
-                        commandSection()[HusqvarnaValues.cHeadlights] = new JObject { { HusqvarnaValues.cHeadlightMode, HusqvarnaValues.at(property.Value, HusqvarnaValues.cHeadlightMode) } };
+                        settingsSection()[HusqvarnaValues.cHeadlight] = new JObject { { HusqvarnaValues.cMode, HusqvarnaValues.at(property.Value, HusqvarnaValues.cMode) } };
                     } else if (property.Name == HusqvarnaValues.cPosition || property.Name == HusqvarnaValues.cPositions) {
                         // Position events are never stored, so the payload does not grow with
                         // location history.
@@ -129,14 +129,14 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>Settings section of the preserved attributes, created when missing.</summary>
-        private JObject commandSection() {
+        private JObject settingsSection() {
             // Called only from merge while attributeLock is held, so creating the missing section
             // cannot race with derive.
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] commandSection");
-            JObject section = attributeState[HusqvarnaValues.cCommands] as JObject;
+            JObject section = attributeState[HusqvarnaValues.cSettings] as JObject;
             if (section == null) {
                 section = new JObject();
-                attributeState[HusqvarnaValues.cCommands] = section;
+                attributeState[HusqvarnaValues.cSettings] = section;
             }
             return section;
         }
@@ -160,25 +160,25 @@ namespace SOLNOTEC.Devices {
                 JObject source = attributeState;
                 JObject system = source[HusqvarnaValues.cSystem] as JObject;
                 JObject mower = source[HusqvarnaValues.cMower] as JObject;
-                JObject connection = source[HusqvarnaValues.cMetadata] as JObject;
+                JObject planner = source[HusqvarnaValues.cPlanner] as JObject;
                 JObject capabilities = source[HusqvarnaValues.cCapabilities] as JObject;
-                JObject commands = source[HusqvarnaValues.cCommands] as JObject;
+                JObject mowerSettings = source[HusqvarnaValues.cSettings] as JObject;
 
                 // A missing or blank reported name, model or serial leaves the previous value, so
                 // a partial payload never clears identity fields.
                 string reportedName = HusqvarnaValues.str(system == null ? null : system[HusqvarnaValues.cName]).Trim();
                 if (reportedName.Length > 0) Name = reportedName;
-                string reportedModel = HusqvarnaValues.model(HusqvarnaValues.str(system == null ? null : system[HusqvarnaValues.cBoardType]));
+                string reportedModel = HusqvarnaValues.model(HusqvarnaValues.str(system == null ? null : system[HusqvarnaValues.cModel]));
                 if (reportedModel.Length > 0) Model = reportedModel;
                 string reportedSerial = HusqvarnaValues.str(system == null ? null : system[HusqvarnaValues.cSerialNumber]).Trim();
                 if (reportedSerial.Length > 0) SerialNumber = reportedSerial;
 
                 // A payload with no connected section counts as connected. When the section
                 // exists, its online flag decides.
-                connected = source[HusqvarnaValues.cConnected] == null ? true : HusqvarnaValues.flag(HusqvarnaValues.at(source[HusqvarnaValues.cConnected], HusqvarnaValues.cOnline));
+                connected = source[HusqvarnaValues.cMetadata] == null ? true : HusqvarnaValues.flag(HusqvarnaValues.at(source[HusqvarnaValues.cMetadata], HusqvarnaValues.cConnected));
                 // A missing battery section or percentage gives 0 rather than leaving the previous
                 // reading.
-                battery = (int)(HusqvarnaValues.num(HusqvarnaValues.at(source[HusqvarnaValues.cBattery], HusqvarnaValues.cPercentage)) ?? 0);
+                battery = (int)(HusqvarnaValues.num(HusqvarnaValues.at(source[HusqvarnaValues.cBattery], HusqvarnaValues.cBatteryPercent)) ?? 0);
                 activity = HusqvarnaValues.str(mower == null ? null : mower[HusqvarnaValues.cActivity]).ToUpperInvariant();
                 state = HusqvarnaValues.str(mower == null ? null : mower[HusqvarnaValues.cState]).ToUpperInvariant();
                 errorCode = (int)(HusqvarnaValues.num(mower == null ? null : mower[HusqvarnaValues.cErrorCode]) ?? 0);
@@ -203,16 +203,16 @@ namespace SOLNOTEC.Devices {
                 else if (!error_active && (activity == HusqvarnaValues.cMowing || activity == HusqvarnaValues.cGoingHome || activity == HusqvarnaValues.cLeaving)) status = SOLNOTECApplianceStatus.running;
                 else status = SOLNOTECApplianceStatus.idle;
 
-                statusText = summary(error_name, connection);
+                statusText = summary(error_name, planner);
                 canControl = isAvailable;
                 canStart = isAvailable;
                 canStop = isAvailable;
                 // These helpers run after isAvailable and status are set, because they read both
                 // to enable settings, modes and commands.
-                deriveSettings(commands);
-                deriveModes(capabilities, commands);
+                deriveSettings(mowerSettings);
+                deriveModes(capabilities, mowerSettings);
                 deriveCommands(capabilities, mower);
-                deriveDetails(source, mower, connection, commands, error_name);
+                deriveDetails(source, mower, planner, mowerSettings, error_name);
 
                 if (isAvailable) {
                     // Alerts are tracked only while available, so going offline and back does not
@@ -229,7 +229,7 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>Status line for the mower's current state.</summary>
-        private string summary(string error_name, JObject connection) {
+        private string summary(string error_name, JObject planner) {
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] summary");
             // Reachability and connection are checked before errors, so an offline mower never
             // shows a stale error text.
@@ -248,18 +248,18 @@ namespace SOLNOTEC.Devices {
             // The activity is preferred for the text, and the state is used only when the activity
             // is empty, unknown or not applicable.
             string what = activity.Length > 0 && activity != HusqvarnaValues.cUnknown && activity != HusqvarnaValues.cNotApplicable ? HusqvarnaValues.words(activity) : HusqvarnaValues.words(state);
-            string next = HusqvarnaValues.str(connection == null ? null : connection[HusqvarnaValues.cMowerStatus]).ToUpperInvariant();
+            string reason = HusqvarnaValues.str(planner == null ? null : planner[HusqvarnaValues.cRestrictedReason]).ToUpperInvariant();
             // Only a parked or charging mower gets the metadata reason appended, for example
             // "Parked In Station then …" when a reason other than none or not applicable is
             // present.
-            if ((activity == HusqvarnaValues.cParkedInStation || activity == HusqvarnaValues.cCharging) && next.Length > 0 && next != HusqvarnaValues.cNone && next != HusqvarnaValues.cNotApplicable) return what + " then " + HusqvarnaValues.words(next);
+            if ((activity == HusqvarnaValues.cParkedInStation || activity == HusqvarnaValues.cCharging) && reason.Length > 0 && reason != HusqvarnaValues.cNone && reason != HusqvarnaValues.cNotApplicable) return what + " then " + HusqvarnaValues.words(reason);
             return what;
         }
 
         /// <summary>Cutting-height setting.</summary>
-        private void deriveSettings(JObject commands) {
+        private void deriveSettings(JObject mowerSettings) {
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] deriveSettings");
-            long? value = HusqvarnaValues.num(commands == null ? null : commands[cCuttingHeight]);
+            long? value = HusqvarnaValues.num(mowerSettings == null ? null : mowerSettings[cCuttingHeight]);
             // With no reported height, an existing setting keeps its last value and enabled flag.
             if (value == null) return;
             SOLNOTECApplianceSetting setting = settings.FirstOrDefault(item => item.id == cCuttingHeight);
@@ -274,18 +274,18 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>Headlight setting shown as a normal mode.</summary>
-        private void deriveModes(JObject capabilities, JObject commands) {
+        private void deriveModes(JObject capabilities, JObject mowerSettings) {
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] deriveModes");
             // The headlight mode appears when either the capability flag is set or a headlight
             // value has been stored. Once created, it stays in modes even if neither is present
             // later.
-            if (!HusqvarnaValues.flag(capabilities == null ? null : capabilities[cHeadlights]) && (commands == null || commands[HusqvarnaValues.cHeadlights] == null)) return;
+            if (!HusqvarnaValues.flag(capabilities == null ? null : capabilities[cHeadlights]) && (mowerSettings == null || mowerSettings[HusqvarnaValues.cHeadlight] == null)) return;
             SOLNOTECApplianceMode mode = modes.FirstOrDefault(item => item.id == cHeadlights);
             if (mode == null) {
                 mode = new SOLNOTECApplianceMode { id = cHeadlights, name = HusqvarnaValues.cHeadlightsName, choices = HusqvarnaValues.headlightWords.ToList() };
                 modes = new List<SOLNOTECApplianceMode>(modes) { mode };
             }
-            string word = HusqvarnaValues.str(HusqvarnaValues.at(commands == null ? null : commands[HusqvarnaValues.cHeadlights], HusqvarnaValues.cHeadlightMode));
+            string word = HusqvarnaValues.str(HusqvarnaValues.at(mowerSettings == null ? null : mowerSettings[HusqvarnaValues.cHeadlight], HusqvarnaValues.cMode));
             // The stored mode word is converted for display. setMode maps the display word back
             // through the same index in the two headlight arrays.
             mode.value = word.Length > 0 ? HusqvarnaValues.words(word) : string.Empty;
@@ -300,7 +300,7 @@ namespace SOLNOTEC.Devices {
             // it.
             if (commands.Count == 0) {
                 List<SOLNOTECApplianceCommand> list = new List<SOLNOTECApplianceCommand> { new SOLNOTECApplianceCommand { id = cPause, name = HusqvarnaValues.cPause }, new SOLNOTECApplianceCommand { id = cMowNow, name = HusqvarnaValues.cMowNowName }, new SOLNOTECApplianceCommand { id = cParkNext, name = HusqvarnaValues.cParkNextName } };
-                if (HusqvarnaValues.flag(capabilities == null ? null : capabilities[HusqvarnaValues.cConfirmError])) list.Add(new SOLNOTECApplianceCommand { id = cConfirm, name = HusqvarnaValues.cConfirmName });
+                if (HusqvarnaValues.flag(capabilities == null ? null : capabilities[HusqvarnaValues.cCanConfirmError])) list.Add(new SOLNOTECApplianceCommand { id = cConfirm, name = HusqvarnaValues.cConfirmName });
                 commands = list;
             }
             foreach (SOLNOTECApplianceCommand command in commands) {
@@ -313,7 +313,7 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>Secondary mower fields.</summary>
-        private void deriveDetails(JObject source, JObject mower, JObject connection, JObject commands, string error_name) {
+        private void deriveDetails(JObject source, JObject mower, JObject planner, JObject mowerSettings, string error_name) {
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] details");
             List<string> rows = new List<string>();
             // The battery row depends on the battery section existing, so a section without a
@@ -323,44 +323,44 @@ namespace SOLNOTEC.Devices {
             // The remaining time is rounded up to whole minutes: 61 gives (61+59)/60 = 2, and 60
             // gives 1.
             if (remaining > 0) rows.Add(string.Format("Charging {0} min", Math.Max(1, (remaining + 59) / 60)));
-            string action = HusqvarnaValues.str(mower == null ? null : mower[HusqvarnaValues.cHeadlightMode]).ToUpperInvariant();
-            if (action.Length > 0 && action != HusqvarnaValues.cUnknown) rows.Add("Headlights " + HusqvarnaValues.words(action));
-            string schedule = nextStart(source, mower);
-            if (schedule.Length > 0) rows.Add("Next start " + schedule);
-            DateTime? wall = HusqvarnaValues.wallClock(connection == null ? null : connection[HusqvarnaValues.cSchedule]);
+            string mode = HusqvarnaValues.str(mower == null ? null : mower[HusqvarnaValues.cMode]).ToUpperInvariant();
+            if (mode.Length > 0 && mode != HusqvarnaValues.cUnknown) rows.Add("Headlights " + HusqvarnaValues.words(mode));
+            string workArea = workAreaName(source, mower);
+            if (workArea.Length > 0) rows.Add("Next start " + workArea);
+            DateTime? wall = HusqvarnaValues.wallClock(planner == null ? null : planner[HusqvarnaValues.cNextStartTimestamp]);
             // The time is shown as hours and minutes followed by the day and short month name.
             if (wall != null) rows.Add(string.Format("Schedule updated {0:HH:mm d MMM}", wall.Value));
-            string override_mode = HusqvarnaValues.str(HusqvarnaValues.at(connection == null ? null : connection[HusqvarnaValues.cScheduleOverride], HusqvarnaValues.cMode)).ToUpperInvariant();
+            string override_mode = HusqvarnaValues.str(HusqvarnaValues.at(planner == null ? null : planner[HusqvarnaValues.cOverride], HusqvarnaValues.cAction)).ToUpperInvariant();
             if (override_mode.Length > 0 && override_mode != HusqvarnaValues.cNoOverride) rows.Add("Override " + HusqvarnaValues.words(override_mode));
-            string reason = HusqvarnaValues.str(connection == null ? null : connection[HusqvarnaValues.cMowerStatus]).ToUpperInvariant();
+            string reason = HusqvarnaValues.str(planner == null ? null : planner[HusqvarnaValues.cRestrictedReason]).ToUpperInvariant();
             // Shows the same metadata reason that summary may append after "then", and uses the
             // same exclusions.
             if (reason.Length > 0 && reason != HusqvarnaValues.cNone && reason != HusqvarnaValues.cNotApplicable) rows.Add(HusqvarnaValues.cRestrictedPrefix + HusqvarnaValues.words(reason));
             if (error_name.Length > 0) rows.Add(string.Format("Error {0} #{1}", error_name, errorCode));
-            long? cutting = HusqvarnaValues.num(commands == null ? null : commands[cCuttingHeight]); if (cutting != null) rows.Add(string.Format("Cutting height {0}", cutting.Value));
-            JObject mower_stats = source[HusqvarnaValues.cRuntimeStatistics] as JObject;
-            long? mower_cut = HusqvarnaValues.num(mower_stats == null ? null : mower_stats[HusqvarnaValues.cCuttingTimeStat]);
+            long? cutting = HusqvarnaValues.num(mowerSettings == null ? null : mowerSettings[cCuttingHeight]); if (cutting != null) rows.Add(string.Format("Cutting height {0}", cutting.Value));
+            JObject mower_stats = source[HusqvarnaValues.cStatistics] as JObject;
+            long? mower_cut = HusqvarnaValues.num(mower_stats == null ? null : mower_stats[HusqvarnaValues.cTotalCuttingTime]);
             if (mower_cut != null) rows.Add(string.Format("Mower mow baseline {0:F1} hr", mower_cut.Value / 3600.0));
-            long? mower_charge = HusqvarnaValues.num(mower_stats == null ? null : mower_stats[HusqvarnaValues.cChargingTime]);
+            long? mower_charge = HusqvarnaValues.num(mower_stats == null ? null : mower_stats[HusqvarnaValues.cTotalChargingTime]);
             if (mower_charge != null) rows.Add(string.Format("Mower charge baseline {0:F1} hr", mower_charge.Value / 3600.0));
             details = rows;
         }
 
-        /// <summary>Label of the option the mower currently reports, looked up in the preserved option list.</summary>
-        private string nextStart(JObject source, JObject mower) {
+        /// <summary>Name of the work area the mower currently reports, looked up in the preserved work-area list.</summary>
+        private string workAreaName(JObject source, JObject mower) {
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] nextStart");
-            long? options = HusqvarnaValues.num(mower == null ? null : mower[HusqvarnaValues.cNoOfAvailableCalendarOptions]);
-            JArray events = source[HusqvarnaValues.cStartingPoints] as JArray;
-            // Returns empty unless the mower reports an option count and the payload holds a
-            // starting-point array.
-            if (options == null || events == null) return string.Empty;
-            foreach (JToken item in events)
-                if (HusqvarnaValues.num(HusqvarnaValues.at(item, HusqvarnaValues.cNoOfAvailableCalendarOptions)) == options) {
+            long? workAreaId = HusqvarnaValues.num(mower == null ? null : mower[HusqvarnaValues.cWorkAreaId]);
+            JArray workAreas = source[HusqvarnaValues.cWorkAreas] as JArray;
+            // Returns empty unless the mower reports a work-area id and the payload holds a
+            // work-area array.
+            if (workAreaId == null || workAreas == null) return string.Empty;
+            foreach (JToken item in workAreas)
+                if (HusqvarnaValues.num(HusqvarnaValues.at(item, HusqvarnaValues.cWorkAreaId)) == workAreaId) {
                     string label = HusqvarnaValues.str(item[HusqvarnaValues.cName]).Trim();
-                    // The first starting point whose count equals the mower's count wins. Its
+                    // The first work area whose id equals the mower's id wins. Its
                     // trimmed name is used, and an unnamed match shows the main-option text for 0
                     // or "option N" otherwise, for example "option 2".
-                    return label.Length > 0 ? label : options == 0 ? HusqvarnaValues.cMainOption : string.Format("option {0}", options);
+                    return label.Length > 0 ? label : workAreaId == 0 ? HusqvarnaValues.cMainOption : string.Format("option {0}", workAreaId);
                 }
             return string.Empty;
         }
@@ -374,7 +374,7 @@ namespace SOLNOTEC.Devices {
         public override void setCommand(string id) {
             onConsole?.Invoke("HusqvarnaMower[" + Name + "] setCommand " + id);
             if (id == cPause) owner?.action(this, HusqvarnaValues.cPause, null);
-            else if (id == cMowNow) owner?.action(this, HusqvarnaValues.cMowNow, new JObject { { HusqvarnaValues.cDuration, (JToken)Math.Max(1, mowMinutes) } });
+            else if (id == cMowNow) owner?.action(this, HusqvarnaValues.cMowNow, new JObject { { HusqvarnaValues.cDuration, Math.Max(1, mowMinutes) } });
             else if (id == cParkNext) owner?.action(this, HusqvarnaValues.cParkAndContinue, null);
             else if (id == cConfirm) owner?.confirmError(this);
         }
@@ -386,7 +386,7 @@ namespace SOLNOTEC.Devices {
             // Math.Round uses banker's rounding, so 2.5 becomes 2 and 3.5 becomes 4. The result is
             // then clamped to 1 to 9, so 9.6 becomes 9 and 0.4 becomes 1.
             int height = (int)Math.Max(1, Math.Min(9, Math.Round(value)));
-            owner?.settings(this, new JObject { { cCuttingHeight, (JToken)height } });
+            owner?.settings(this, new JObject { { cCuttingHeight, height } });
         }
 
         /// <summary>Sends this mower's selected headlights option.</summary>
@@ -397,7 +397,7 @@ namespace SOLNOTEC.Devices {
             // and a match is sent as the mode at the same index in headlightModes.
             int index = Array.FindIndex(HusqvarnaValues.headlightWords, item => item == choice);
             if (index < 0) return;
-            owner?.settings(this, new JObject { { HusqvarnaValues.cHeadlights, (JToken)new JObject { { HusqvarnaValues.cHeadlightMode, (JToken)HusqvarnaValues.headlightModes[index] } } } });
+            owner?.settings(this, new JObject { { HusqvarnaValues.cHeadlight, new JObject { { HusqvarnaValues.cMode, HusqvarnaValues.headlightModes[index] } } } });
         }
     }
 }

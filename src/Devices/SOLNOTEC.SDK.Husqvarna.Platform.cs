@@ -67,12 +67,12 @@ namespace SOLNOTEC.Devices
         string appSecret = string.Empty; // application secret (client secret)
 
         /// <summary>
-        /// These defaults equal the cAuthHost, cApiHost and cWsUrl constants. Link binds the api
+        /// These default to the cAuthHost, cApiHost and cWsUrl constants. Link binds the api
         /// client to apiHost, while authHost is used for each token request.
         /// </summary>
-        public string authHost { get; set; } = "https://api.authentication.husqvarnagroup.dev/v1/";
-        public string apiHost { get; set; } = "https://api.amc.husqvarna.dev/v1/";
-        public string wsUrl { get; set; } = "wss://ws.openapi.husqvarna.dev/v1";
+        public string authHost { get; set; } = cAuthHost;
+        public string apiHost { get; set; } = cApiHost;
+        public string wsUrl { get; set; } = cWsUrl;
         /// <summary>
         /// Default mowing duration handed to every mower. setMowMinutes keeps it at 1 or more.
         /// </summary>
@@ -216,7 +216,7 @@ namespace SOLNOTEC.Devices
                 SOLNOTECHttp client = new SOLNOTECHttp(false, true);
                 client.onConsole = onConsole;
                 client.onException = onException;
-                client.Link(apiHost, 20, "application/vnd.api+json");
+                client.Link(apiHost, 20, cMediaType);
 
                 lock (httpLock)
                 {
@@ -508,7 +508,7 @@ namespace SOLNOTEC.Devices
                     expiresIn = (int)HusqvarnaValues.num(json["expires_in"]).GetValueOrDefault(3600);
                     // A success without an access token counts as unanswered rather than refused,
                     // so it gets retried.
-                    return accessToken.Length > 0 ? true : (bool?)null;
+                    return accessToken.Length > 0 ? true : null;
                 }
                 catch
                 {
@@ -519,7 +519,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("Authentication response {0};\n{1};", status, response));
             // Only 400, 401 and 403 mean the credentials are rejected. Any other status, such as
             // 500 or 429, yields null and leads to a later retry.
-            return status == 400 || status == 401 || status == 403 ? false : (bool?)null;
+            return status == 400 || status == 401 || status == 403 ? false : null;
         }
 
         // One request against the api host with the current bearer token. urlEnd is the path below api/v1/
@@ -547,13 +547,13 @@ namespace SOLNOTEC.Devices
                         // Headers are rebuilt on each pass because the token may have changed
                         // since the previous request.
                         client.ClearDefaultHeaders();
-                        client.AddAcceptHeader("application/vnd.api+json");
+                        client.AddAcceptHeader(cMediaType);
                         client.AddBearerAuthentication(accessToken);
                         client.AddDefaultHeader("X-Api-Key", appKey);
                         client.AddDefaultHeader("Authorization-Provider", "husqvarna");
                         // GET uses a path relative to the api host the client was linked to, while
                         // POST gets the absolute URL. A null body is sent as an empty JSON object.
-                        string response = method == SOLNOTECHttp.cGet ? client.getString(urlEnd, 1) : client.postString(apiHost.TrimEnd('/') + "/" + urlEnd, body ?? "{}", null, "application/vnd.api+json");
+                        string response = method == SOLNOTECHttp.cGet ? client.getString(urlEnd, 1) : client.postString(apiHost.TrimEnd('/') + "/" + urlEnd, body ?? "{}", null, cMediaType);
                         int status = client.Status;
                         // isOnline follows whether the server answered, except for the Later
                         // outcome, which leaves it unchanged.

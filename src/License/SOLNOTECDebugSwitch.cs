@@ -85,8 +85,8 @@ public class SOLNOTECDebugSwitch:IDisposable
 		_aDebugVerboseFileFlag = new SOLNOTECFileFlag(
 			"html",
 			"debugon");
-		var aDebugFileFlag = new[]{ _aDebugFileFlag, _aDebugVerboseFileFlag };
-		foreach(var aFileFlag in aDebugFileFlag)
+		var debugFileFlags = new[]{ _aDebugFileFlag, _aDebugVerboseFileFlag };
+		foreach(var aFileFlag in debugFileFlags)
 		{
 			aFileFlag.onException = SOLNOTECException;
 			aFileFlag.onChanged = SOLNOTECFileFlagChanged;
@@ -136,23 +136,23 @@ public class SOLNOTECDebugSwitch:IDisposable
 	{
 		onConsole?.Invoke("SOLNOTECFileFlagChanged");
 		if(_bDispose)return;
-		bool c = false;
+		bool on = false;
 		lock(_instanceLock)
 		{
-			c =
+			on =
 				_atStart
 				|| _aDebugFileFlag?.isSet == true 
 				|| _aDebugVerboseFileFlag?.isSet == true 
 				|| _bAlsoOn;
 			// Returning inside the lock when nothing changed means onChanged fires only on real
 			// transitions.
-			if(c == mIsOn)return;
-			CrestronConsole.PrintLine($"{_module} {driverVersion} Driver Debug {(c ? "On" : "Off")}");
+			if(on == mIsOn)return;
+			CrestronConsole.PrintLine($"{_module} {driverVersion} Driver Debug {(on ? "On" : "Off")}");
 			// Safest to set mIsOn after the  debug line above has printed
-			mIsOn = c;
-			if(c)StartTraces();
+			mIsOn = on;
+			if(on)StartTraces();
 		}
-		onChanged?.Invoke(c);
+		onChanged?.Invoke(on);
 	}
 
 	void StartTraces()
